@@ -45,6 +45,21 @@ public class FlattenLayersTests
     }
 
     [Fact]
+    public void JapaneseDisplayNameComesFromTheSatelliteThroughTheAddInsResolver()
+    {
+        CultureInfo culture = CultureInfo.CurrentUICulture;
+        CultureInfo.CurrentUICulture = new CultureInfo("ja-JP");
+        try
+        {
+            Assert.Contains("  " + Command + ": レイヤー階層の解除\n", Run("A\n", new List<int>(), DialogResult.OK));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = culture;
+        }
+    }
+
+    [Fact]
     public void FlattenAnsweredOkMovesEveryPlainLayerToTheTopInOrder()
     {
         var dialogs = new List<int>();
