@@ -12,7 +12,7 @@ public class FlattenLayersTests
 {
     private const string Command = "RCAddInFlattenLayers";
 
-    // Runs the host on the layers, answering each dialog in turn; returns the host's output and
+    // Runs the host on the layers, answering every dialog with answer; returns the host's output and
     // the number of buttons of each dialog shown.
     private static string Run(string layers, List<int> dialogs, DialogResult answer, params string[] commands)
     {
