@@ -41,6 +41,7 @@ namespace RCAddInFlattenLayersCS
         {
             // マクロコマンドの登録を外す
             CommandManager.RemoveMacroCommand(MacroCommandFlattenLayers);
+            System.AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
         }
 
         #region RootProCAD AddIn Generated Code

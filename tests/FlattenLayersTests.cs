@@ -42,6 +42,8 @@ public class FlattenLayersTests
     {
         string output = Run("A\n", new List<int>(), DialogResult.OK);
         Assert.Equal("Macro commands:\n  " + Command + ": Flatten Layers\nLayers:\nA\nMacro commands after shutdown:\n", output);
+        // After shutdown the add-in's resolver answers no lookup, here one that no file satisfies.
+        Assert.Throws<FileNotFoundException>(() => Assembly.Load("RCAddInFlattenLayersCS, Culture=ja-JP"));
     }
 
     [Fact]
