@@ -167,13 +167,13 @@ namespace RCAddInFlattenLayersCS
  
             // Process
             doc.UndoManager.BeginUndoUnit();
-            bool endFlg = false;
+            bool changed = false;
             // Each pass makes one change and then rescans from the start, because removing or
             // moving a layer shifts the indices of the top-level collection. The loop ends on the
             // first pass that finds no top-level group to change.
             do
             {
-                endFlg = false;
+                changed = false;
                 for(int i=0;i<layers.Count;i++)
                 {
                     var layer=layers[i];
@@ -184,7 +184,7 @@ namespace RCAddInFlattenLayersCS
                         if(GetChildLayersCount(layer.ChildLayers)==0)
                         {
                             layers.RemoveAt(i);
-                            endFlg = true;
+                            changed = true;
                             break;
                         }
                         // The moved plain layer is inserted at index i, which pushes the group to
@@ -192,11 +192,11 @@ namespace RCAddInFlattenLayersCS
                         // after the one before it and the original order is kept. For example,
                         // group G at 2 holding A and B: A goes to 2 and G to 3, then B goes to 3
                         // and G to 4, and then the now empty G is removed.
-                        endFlg=MoveChildLayerToRoot(i, layer.ChildLayers);
+                        changed=MoveChildLayerToRoot(i, layer.ChildLayers);
                         break;
                     }
                 }
-            } while (endFlg);
+            } while (changed);
             doc.UndoManager.EndUndoUnit();
         }
 
@@ -233,7 +233,7 @@ namespace RCAddInFlattenLayersCS
 
         private bool MoveChildLayerToRoot(int index, LayerCollection layers)
         {
-            bool endflg = false;
+            bool moved = false;
             Layer rootlayer = ActiveDocument.LayerTable.RootLayer;
 
             // Returns false, which stops the outer loop, if the index is no longer within the top
@@ -249,7 +249,7 @@ namespace RCAddInFlattenLayersCS
                     // group once it has no plain layers left.
                     if (GetChildLayersCount(layer.ChildLayers) == 0)
                         continue;
-                    endflg = MoveChildLayerToRoot(index, layer.ChildLayers);
+                    moved = MoveChildLayerToRoot(index, layer.ChildLayers);
                     // Only the first non-empty subgroup is descended into; one layer is moved per
                     // call.
                     break;
@@ -262,7 +262,7 @@ namespace RCAddInFlattenLayersCS
                     return true;
                 }
             }
-            return endflg;
+            return moved;
         }
     }
 }
