@@ -151,11 +151,11 @@ namespace RCAddInFlattenLayersCS
                 return;
             }
             // Check Layer Name Duplication
-            HashSet<string> layerName = new HashSet<string>();
+            HashSet<string> layerNames = new HashSet<string>();
             // An empty string means no duplicate was found. Only plain layer names are compared,
             // with the default case-sensitive comparer; group names may repeat. Unique names are
             // required before moving because all plain layers will share one level.
-            string duplication = IsLayerNameDuplicate(layerName, layers);
+            string duplication = FindDuplicateLayerName(layerNames, layers);
             if (duplication != string.Empty)
             {
                 MessageBox.Show(string.Format(Properties.Resources.NameDuplicationWarning, duplication));
@@ -200,19 +200,19 @@ namespace RCAddInFlattenLayersCS
             doc.UndoManager.EndUndoUnit();
         }
 
-        private string IsLayerNameDuplicate(HashSet<string> hsTable, LayerCollection layers)
+        private string FindDuplicateLayerName(HashSet<string> names, LayerCollection layers)
         {
-            string str = string.Empty;
+            string duplicate = string.Empty;
             foreach (Layer layer in layers)
             {
                 if(layer.IsGroup)
-                    str=IsLayerNameDuplicate(hsTable, layer.ChildLayers);
-                else if(!hsTable.Add(layer.Name))
-                    str = layer.Name;
+                    duplicate=FindDuplicateLayerName(names, layer.ChildLayers);
+                else if(!names.Add(layer.Name))
+                    duplicate = layer.Name;
                 // Stops at the first duplicate found at any depth.
-                if(str!=string.Empty)
+                if(duplicate!=string.Empty)
                 {
-                    return str;
+                    return duplicate;
                 }
             }
             return string.Empty;
