@@ -181,7 +181,7 @@ namespace RCAddInFlattenLayersCS
                     {
                         // Only plain layers are counted, so a group that holds nothing but empty
                         // subgroups is removed whole, together with those subgroups.
-                        if(GetChildLayersCount(layer.ChildLayers)==0)
+                        if(GetPlainLayerCount(layer.ChildLayers)==0)
                         {
                             layers.RemoveAt(i);
                             changed = true;
@@ -218,13 +218,13 @@ namespace RCAddInFlattenLayersCS
             return string.Empty;
         }
 
-        private int GetChildLayersCount(LayerCollection layers)
+        private int GetPlainLayerCount(LayerCollection layers)
         {
             int i = 0;
             foreach (Layer layer in layers)
             {
                 if (layer.IsGroup)
-                    i += GetChildLayersCount(layer.ChildLayers);
+                    i += GetPlainLayerCount(layer.ChildLayers);
                 else
                     i++;
             }
@@ -247,7 +247,7 @@ namespace RCAddInFlattenLayersCS
                 {
                     // Empty subgroups are skipped here and are removed later with their top-level
                     // group once it has no plain layers left.
-                    if (GetChildLayersCount(layer.ChildLayers) == 0)
+                    if (GetPlainLayerCount(layer.ChildLayers) == 0)
                         continue;
                     moved = MoveChildLayerToRoot(index, layer.ChildLayers);
                     // Only the first non-empty subgroup is descended into; one layer is moved per
